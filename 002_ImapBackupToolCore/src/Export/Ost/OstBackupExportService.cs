@@ -1,0 +1,31 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Threading;
+using ImapBackupTool.Common.Models;
+using ImapBackupTool.Core.Export.Pst;
+using ImapBackupTool.Core.Repositories;
+
+namespace ImapBackupTool.Core.Export.Ost
+{
+    internal static class OstBackupExportService
+    {
+        public static void ExportAfterBackup(
+            ExportMailboxPlan plan,
+            ExportOptions exportOptions,
+            Func<string, byte[]> readEmlBytes,
+            IProgress<ExportProgressInfo> progress,
+            CancellationToken token)
+        {
+            if (plan == null) throw new ArgumentNullException(nameof(plan));
+            if (exportOptions == null) throw new ArgumentNullException(nameof(exportOptions));
+            if (readEmlBytes == null) throw new ArgumentNullException(nameof(readEmlBytes));
+
+            OstMailboxExportService.ExportMailbox(
+                plan,
+                exportOptions.LayoutMode,
+                readEmlBytes,
+                progress,
+                token);
+        }
+    }
+}

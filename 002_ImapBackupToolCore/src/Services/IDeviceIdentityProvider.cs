@@ -1,0 +1,7 @@
+namespace ImapBackupTool.Core.Services
+{
+    public interface IDeviceIdentityProvider
+    {
+        string GetMacAddress();
+    }
+}
