@@ -157,7 +157,7 @@ namespace ImapBackupTool.Storage
         // IBackupStorage
         // -----------------------------------------------------------------------
 
-        public async Task<Result<(string filePath, string sha256Hash)>> SaveEmlAsync(
+        public async Task<Result<(string FilePath, string Sha256Hash)>> SaveEmlAsync(
             string accountId, string folderPath, uint uid, DateTime dateSent,
             byte[] emlBytes, CancellationToken token = default)
         {

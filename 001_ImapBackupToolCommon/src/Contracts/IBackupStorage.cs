@@ -17,7 +17,7 @@ public interface IBackupStorage
     /// <summary>
     /// Saves raw .eml bytes to disk under the standard directory structure.
     /// </summary>
-    Task<Result<(string filePath, string storedRelative)>> SaveEmlAsync(
+    Task<Result<(string FilePath, string Sha256Hash)>> SaveEmlAsync(
         string accountId,
         string folderPath,
         uint uid,

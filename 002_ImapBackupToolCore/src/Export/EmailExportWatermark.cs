@@ -1,3 +1,4 @@
+using ImapBackupTool.Core.Licensing;
 using MimeKit;
 
 namespace ImapBackupTool.Core.Export

@@ -197,8 +197,8 @@ namespace ImapBackupTool.Core.Export
         {
             switch (format)
             {
-                case ExportFormat.Pdf: return ".pdf";
-                case ExportFormat.Html: return ".html";
+                case ExportFormat.PDF: return ".pdf";
+                case ExportFormat.HTML: return ".html";
                 case ExportFormat.PST: return ".pst";
                 case ExportFormat.MBOX: return ".mbox";
                 case ExportFormat.EML: return ".eml";
@@ -212,8 +212,8 @@ namespace ImapBackupTool.Core.Export
         {
             switch (format)
             {
-                case ExportFormat.Pdf: return ".pdf";
-                case ExportFormat.Html: return ".html";
+                case ExportFormat.PDF: return ".pdf";
+                case ExportFormat.HTML: return ".html";
                 case ExportFormat.EML: return ".eml";
                 case ExportFormat.MBOX: return ".mbox";
                 case ExportFormat.MSG: return ".msg";

@@ -1,5 +1,4 @@
 using ImapBackupTool.Common.Models;
-using ImapBackupTool.Core.Export.Writers;
 
 namespace ImapBackupTool.Core.Export
 {

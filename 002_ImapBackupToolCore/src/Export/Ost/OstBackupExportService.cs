@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using ImapBackupTool.Common.Models;
 using ImapBackupTool.Core.Export.Pst;
-using ImapBackupTool.Core.Repositories;
 
 namespace ImapBackupTool.Core.Export.Ost
 {

@@ -18,9 +18,14 @@ namespace ImapBackupTool.Core.Export.Ost
             _root = root;
         }
 
-        public static OstExportWriter Open(string ostPath)
+        public static OstExportWriter Open(string ostPath) => Open(ostPath, OstTemplateProvider.CopyTemplateTo);
+
+        /// <summary>
+        /// Opens a writer on a fresh copy of the given template; PstExportWriter passes the PST one.
+        /// </summary>
+        internal static OstExportWriter Open(string ostPath, Action<string> copyTemplateTo)
         {
-            OstTemplateProvider.CopyTemplateTo(ostPath);
+            copyTemplateTo(ostPath);
 
             var file = new PSTFile(ostPath, FileAccess.ReadWrite, WriterCompatibilityMode.UnicodeStandardVer2010);
 

@@ -20,7 +20,7 @@ namespace ImapBackupTool.Core.Export.Ost
             if (plan == null) throw new ArgumentNullException(nameof(plan));
             if (readEmlBytes == null) throw new ArgumentNullException(nameof(readEmlBytes));
 
-            if (layoutMode == ExportLayoutMode.OnePstPerFolder)
+            if (layoutMode == ExportLayoutMode.OneFilePerFolder)
                 ExportOneOstPerFolder(plan, readEmlBytes, progress, token);
             else
                 ExportOneOstPerEmail(plan, readEmlBytes, progress, token);

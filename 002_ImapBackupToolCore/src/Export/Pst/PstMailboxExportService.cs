@@ -18,7 +18,7 @@ namespace ImapBackupTool.Core.Export.Pst
             if (plan == null) throw new ArgumentNullException(nameof(plan));
             if (readEmlBytes == null) throw new ArgumentNullException(nameof(readEmlBytes));
 
-            if (layoutMode == ExportLayoutMode.OnePstPerFolder)
+            if (layoutMode == ExportLayoutMode.OneFilePerFolder)
                 ExportOnePstPerFolder(plan, readEmlBytes, progress, token);
             else
                 ExportOnePstPerEmail(plan, readEmlBytes, progress, token);
