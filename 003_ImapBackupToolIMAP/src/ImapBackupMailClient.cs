@@ -71,7 +71,10 @@ namespace ImapBackupTool.IMAP
         {
             using MimeMessage message = await _client.DownloadMessageAsync(path, new UniqueId(uid), uidValidity, token).ConfigureAwait(false);
             using MemoryStream buffer = new MemoryStream();
-            await message.WriteToAsync(buffer, token).ConfigureAwait(false);
+            // IMAP delivers CRLF lines; the default format would write this platform's line ending.
+            FormatOptions format = FormatOptions.Default.Clone();
+            format.NewLineFormat = NewLineFormat.Dos;
+            await message.WriteToAsync(format, buffer, token).ConfigureAwait(false);
 
             return new DownloadedEmail
             {

@@ -463,7 +463,7 @@ namespace ImapBackupTool.Storage
                         Id = Guid.NewGuid().ToString(),
                         r.AccountId,
                         r.FolderId,
-                        r.Uid,
+                        UID = r.Uid,
                         r.MessageId,
                         r.Subject,
                         r.FromAddress,
