@@ -75,6 +75,8 @@ namespace ImapBackupTool.Tests
         [Fact]
         public async Task FoldersAndMessagesAreIndexedForLookupAndExport()
         {
+            foreach (var id in new[] { "acc", "other" })
+                await _database.SaveAccountAsync(new EmailAccount { Id = id, Email = id + "@example.test" });
             await _database.SaveFolderAsync("acc", new FolderItem { FullPath = "INBOX", DisplayName = "Inbox", EmailCount = 1 });
             await _database.SaveFolderAsync("acc", new FolderItem { FullPath = "INBOX", DisplayName = "Inbox", EmailCount = 2, IsSelected = false });
             var folder = Assert.Single(await _database.GetFoldersForAccountAsync("acc"));
