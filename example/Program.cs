@@ -25,7 +25,7 @@ namespace ImapBackupTool.Example
             "usage:\n" +
             "  save-password EMAIL                 (reads the password from standard input)\n" +
             "  backup HOST PORT ssl|starttls EMAIL BACKUPFOLDER [--compress] [--encrypt] [--skip-duplicates]\n" +
-            "         [--from yyyy-MM-dd --to yyyy-MM-dd] [--folders A,B] [--allow-invalid-certificates]\n" +
+            "         [--from yyyy-MM-dd --to yyyy-MM-dd] [--allow-invalid-certificates]\n" +
             "  history\n" +
             "  export pst|ost email|folder EMAIL OUTFOLDER";
 
@@ -79,8 +79,7 @@ namespace ImapBackupTool.Example
                 UseEncryption = flags.Contains("--encrypt"),
                 SkipDuplicates = flags.Contains("--skip-duplicates"),
                 DateFrom = ParseDate(Option(flags, "--from")),
-                DateTo = ParseDate(Option(flags, "--to")),
-                SelectedFolders = Option(flags, "--folders")?.Split(',').ToList() ?? new List<string>()
+                DateTo = ParseDate(Option(flags, "--to"))
             };
             options.UseDateRange = options.DateFrom.HasValue || options.DateTo.HasValue;
 

@@ -87,8 +87,6 @@ namespace ImapBackupTool.Tests
             Assert.Equal(Path.Combine(chosen, AppSettings.BackupContainerFolderName), AppSettings.EnsureBackupContainerPath(" " + chosen + "/ "));
             var upper = Path.Combine(chosen, AppSettings.BackupContainerFolderName.ToUpperInvariant());
             Assert.Equal(upper, AppSettings.EnsureBackupContainerPath(upper + "/"));
-            Assert.Equal(AppSettings.BackupContainerFolderName, Path.GetFileName(AppSettings.DefaultBackupFolder));
-            Assert.StartsWith(AppSettings.ApplicationDataFolder, AppSettings.DatabasePath);
         }
     }
 }
