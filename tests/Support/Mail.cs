@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 
+// Mono creates the user's DPAPI key pair on first use without a lock, so two test classes that
+// protect a key at the same moment on a fresh machine can end up with different key pairs.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ImapBackupTool.Tests.Support
 {
     /// <summary>Builds raw CRLF messages for the tests, and a progress sink that reports in place.</summary>
