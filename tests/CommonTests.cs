@@ -87,6 +87,8 @@ namespace ImapBackupTool.Tests
             Assert.Equal(Path.Combine(chosen, AppSettings.BackupContainerFolderName), AppSettings.EnsureBackupContainerPath(" " + chosen + "/ "));
             var upper = Path.Combine(chosen, AppSettings.BackupContainerFolderName.ToUpperInvariant());
             Assert.Equal(upper, AppSettings.EnsureBackupContainerPath(upper + "/"));
+            var root = Path.GetPathRoot(chosen);
+            Assert.Equal(Path.Combine(root, AppSettings.BackupContainerFolderName), AppSettings.EnsureBackupContainerPath(root));
         }
     }
 }

@@ -27,7 +27,12 @@ namespace ImapBackupTool.Common.Models
             if (string.IsNullOrWhiteSpace(selectedPath))
                 return string.Empty;
 
-            string trimmed = selectedPath.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string trimmed = selectedPath.Trim();
+            string root = Path.GetPathRoot(trimmed);
+            trimmed = trimmed.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // A drive root keeps its separator, so the container goes under the root itself.
+            if (trimmed.Length < root.Length)
+                trimmed = root;
             string leafName = Path.GetFileName(trimmed);
 
             if (!string.Equals(leafName, BackupContainerFolderName, StringComparison.OrdinalIgnoreCase))
