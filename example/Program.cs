@@ -125,9 +125,7 @@ namespace ImapBackupTool.Example
                 Console.Error.WriteLine("No backed-up account " + email + ".");
                 return 1;
             }
-            // Encrypted backups are readable once this user's key exists.
-            var keyExists = File.Exists(EncryptionKeyStore.GetKeyFilePath(AppSettings.DefaultEncryptionKeyStoragePath));
-            var storage = new StorageService(account.StoragePath, useEncryption: keyExists);
+            var storage = new StorageService(account.StoragePath);
             var options = new ExportOptions
             {
                 LayoutMode = args[2] == "folder" ? ExportLayoutMode.OneFilePerFolder : ExportLayoutMode.OneFilePerEmail,

@@ -33,7 +33,7 @@ namespace ImapBackupTool.Tests
             Assert.EndsWith(Path.Combine("2026-02", "7" + extension), saved.Value.FilePath);
             Assert.Equal(ContentHash.Compute(_message), saved.Value.Sha256Hash);
             Assert.Equal(compress || encrypt, !File.ReadAllBytes(saved.Value.FilePath).SequenceEqual(_message));
-            Assert.Equal(_message, (await Storage(encrypt: encrypt).ReadEmlAsync(saved.Value.FilePath)).Value);
+            Assert.Equal(_message, (await Storage().ReadEmlAsync(saved.Value.FilePath)).Value);
             Assert.True(await storage.VerifyIntegrityAsync(saved.Value.FilePath, saved.Value.Sha256Hash));
         }
 

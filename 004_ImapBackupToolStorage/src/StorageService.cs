@@ -51,7 +51,7 @@ namespace ImapBackupTool.Storage
         private readonly string    _backupRoot;
         private readonly bool      _useCompression;
         private readonly bool      _useEncryption;
-        private readonly byte[]    _encryptionKey; // AES-256 key, 32 bytes, loaded from DPAPI if encryption on
+        private readonly byte[]    _encryptionKey; // AES-256 key, 32 bytes, loaded from DPAPI if encryption on or a key exists
 
         public StorageService(
             string? backupRoot = null,
@@ -63,15 +63,14 @@ namespace ImapBackupTool.Storage
             _useCompression = useCompression;
             _useEncryption  = useEncryption;
 
-            // The key is loaded, or created on first use, only when encryption is enabled; a blank
+            // The key is created on first use only when encryption is enabled; an existing key is
+            // loaded either way, so files saved earlier with encryption on can still be read. A blank
             // key folder falls back to the default path.
-            if (_useEncryption)
-            {
-                var keyFolder = string.IsNullOrWhiteSpace(encryptionKeyFolder)
-                    ? AppSettings.DefaultEncryptionKeyStoragePath
-                    : encryptionKeyFolder.Trim();
+            var keyFolder = string.IsNullOrWhiteSpace(encryptionKeyFolder)
+                ? AppSettings.DefaultEncryptionKeyStoragePath
+                : encryptionKeyFolder.Trim();
+            if (_useEncryption || File.Exists(EncryptionKeyStore.GetKeyFilePath(keyFolder)))
                 _encryptionKey = EncryptionKeyStore.GetOrCreateKey(keyFolder);
-            }
         }
 
         /// <summary>
