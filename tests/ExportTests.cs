@@ -75,14 +75,15 @@ namespace ImapBackupTool.Tests
                 var bytes = File.ReadAllBytes(f);
                 Assert.Equal("!BDN", Encoding.ASCII.GetString(bytes, 0, 4));
                 Assert.Equal(clientMagic, Encoding.ASCII.GetString(bytes, 8, 2));
-                return Encoding.UTF8.GetString(bytes, 14, bytes.Length - 14);
+                return Encoding.UTF8.GetString(bytes, 564, bytes.Length - 564);
             }));
             Assert.Equal(3, listing.Split('\n').Count(line => line.TrimStart().StartsWith("Message ")));
             Assert.Equal(3, listing.Split('\n').Count(line => line.Contains("Body: [" + EmailExportWatermark.WatermarkText + " - Free Edition]")));
             foreach (var text in new[] { "Subject: Quarterly report", "Subject: Lunch", "Subject: Kickoff", "SenderEmailAddress: bob@example.test",
                                          "SenderName: Bob Sender", "PidTagEmailAddress: carol@example.test", "PidTagEmailAddress: dave@example.test",
                                          "DisplayTo: Alice; Carol", "PidTagAttachLongFilename: report.pdf", "PidTagAttachMimeTag: application/pdf",
-                                         "PidTagAttachSize: 19", "PidTagInternetMessageId: m1@example.test" })
+                                         "PidTagAttachSize: 19", "PidTagInternetMessageId: m1@example.test",
+                                         "PidTagTransportMessageHeaders: From: Bob Sender <bob@example.test>" })
                 Assert.Contains(text, listing);
         }
 

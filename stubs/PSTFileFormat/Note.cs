@@ -13,11 +13,12 @@ namespace PSTFileFormat
     public enum PropertyID
     {
         PidTagAddressType, PidTagAttachDataBinary, PidTagAttachFilename, PidTagAttachLongFilename,
-        PidTagAttachMethod, PidTagAttachMimeTag, PidTagAttachSize, PidTagAttachmentLinkId,
+        PidTagAttachMethod, PidTagAttachMimeTag, PidTagAttachSize,
         PidTagDisplayName, PidTagDisplayType, PidTagEmailAddress, PidTagEntryId, PidTagHtml,
         PidTagInternetMessageId, PidTagLtpRowId, PidTagLtpRowVer, PidTagObjectType,
         PidTagRecipientDisplayName, PidTagRecipientEntryId, PidTagRecipientFlags,
-        PidTagRecipientTrackStatus, PidTagRecipientType, PidTagSearchKey, PidTagSourceKey
+        PidTagRecipientTrackStatus, PidTagRecipientType, PidTagRenderingPosition, PidTagSearchKey,
+        PidTagTransportMessageHeaders
     }
 
     [Flags]

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the PST file library, which no package registry serves (the README names it). It
- * reads the real header of the template it is given ("!BDN" at 0, client magic "SM" for PST or
- * "SO" for OST at 8, format version at 10) and, when changes are saved, writes that header back
+ * reads the real 564-byte Unicode header of the template it is given ("!BDN" at 0, client magic
+ * "SM" for PST or "SO" for OST at 8, format version at 10), refuses it when either header CRC
+ * (partial at 4, full at 524) does not match, and, when changes are saved, writes that header back
  * followed by a plain UTF-8 listing of every folder and message with its properties, recipients
  * and attachments, so an exported file can be checked by reading it. It builds no real PST node
  * or block structure and does not read back a listing it wrote.
@@ -16,7 +17,7 @@ namespace PSTFileFormat
 
     public sealed class PSTFile
     {
-        internal const int HeaderLength = 14;
+        internal const int HeaderLength = 564;
         private readonly FileStream _stream;
         private readonly byte[] _header = new byte[HeaderLength];
         private bool _saving;
@@ -28,6 +29,11 @@ namespace PSTFileFormat
             {
                 _stream.Dispose();
                 throw new InvalidDataException("Not a PST or OST file: " + path);
+            }
+            if (BitConverter.ToUInt32(_header, 4) != Crc(471) || BitConverter.ToUInt32(_header, 524) != Crc(516))
+            {
+                _stream.Dispose();
+                throw new InvalidDataException("The header CRC does not match: " + path);
             }
             WriterCompatibilityMode = writerCompatibilityMode;
             TopOfPersonalFolders = new PSTFolder(this, "Top of Personal Folders", Header.AllocateNextUniqueID());
@@ -62,6 +68,19 @@ namespace PSTFileFormat
         }
 
         public void CloseFile() => _stream.Dispose();
+
+        /// <summary>CRC-32 (reflected 0xEDB88320, starting at 0, no final XOR) of the header bytes from offset 8.</summary>
+        private uint Crc(int length)
+        {
+            uint crc = 0;
+            for (var i = 8; i < 8 + length; i++)
+            {
+                crc ^= _header[i];
+                for (var bit = 0; bit < 8; bit++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            return crc;
+        }
     }
 
     public sealed class PSTHeader

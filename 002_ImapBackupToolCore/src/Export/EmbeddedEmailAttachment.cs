@@ -66,7 +66,9 @@ namespace ImapBackupTool.Core.Export
                     contentId = contentId.Trim('<', '>');
 
                 string mime = part.ContentType?.MimeType ?? "application/octet-stream";
-                bool isInline = !string.IsNullOrEmpty(contentId) ||
+                // A Content-ID makes a part inline unless its disposition says attachment.
+                bool isInline = (!string.IsNullOrEmpty(contentId) &&
+                                 !string.Equals(part.ContentDisposition?.Disposition, "attachment", StringComparison.OrdinalIgnoreCase)) ||
                                 string.Equals(part.ContentDisposition?.Disposition, "inline", StringComparison.OrdinalIgnoreCase);
 
                 result.Add(new EmbeddedEmailAttachment

@@ -116,7 +116,7 @@ namespace ImapBackupTool.Core.Export.Pst
                 if (headerEnd > 0)
                     text = text.Substring(0, headerEnd);
                 if (text.Length > 0)
-                    note.PC.SetStringProperty(PropertyID.PidTagSourceKey, text);
+                    note.PC.SetStringProperty(PropertyID.PidTagTransportMessageHeaders, text);
             }
             catch { /* optional */ }
         }
@@ -157,7 +157,7 @@ namespace ImapBackupTool.Core.Export.Pst
                     attachment.PC.SetStringProperty(PropertyID.PidTagAttachMimeTag, part.ContentType.MimeType);
                 attachment.PC.SetBytesProperty(PropertyID.PidTagAttachDataBinary, data);
                 attachment.PC.SetInt32Property(PropertyID.PidTagAttachSize, data.Length);
-                attachment.PC.SetInt32Property(PropertyID.PidTagAttachmentLinkId, renderOrder++);
+                attachment.PC.SetInt32Property(PropertyID.PidTagRenderingPosition, renderOrder++);
                 attachment.SaveChanges(note.SubnodeBTree);
                 note.AddAttachment(attachment);
             }
