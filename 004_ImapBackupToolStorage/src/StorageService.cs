@@ -410,7 +410,7 @@ namespace ImapBackupTool.Storage
 
                 // The smallest valid file is magic, IV, one padded block and tag: 8 + 16 + 16 + 32
                 // = 72 bytes.
-                var minimumLength = AuthenticatedEncryptionMagic.Length + blockSize + 16 + AuthenticationTagSize;
+                var minimumLength = AuthenticatedEncryptionMagic.Length + blockSize + blockSize + AuthenticationTagSize;
                 if (cipherWithIv.Length < minimumLength)
                     throw new CryptographicException("Encrypted backup is truncated.");
 

@@ -19,7 +19,7 @@ public interface IBackupRepository
     Task BulkInsertMessagesAsync(IReadOnlyList<MessageRecord> records);
 
     /// <summary>
-    /// Bulk lookup: which agent_message_paths already have the given content_hash?
+    /// Bulk lookup: which stored message paths already have the given content hash?
     /// </summary>
     Task<IEnumerable<string>> GetMessagePathsByHashAsync(string accountId, string folderPath, string hash);
 }

@@ -7,6 +7,7 @@
  */
 using System;
 using ImapBackupTool.Common.Contracts;
+using ImapBackupTool.Common.Models;
 using ImapBackupTool.Core.Backup;
 using ImapBackupTool.Core.Licensing;
 using ImapBackupTool.Core.Pipelines;
@@ -17,11 +18,11 @@ namespace ImapBackupTool.Core.Composition
     {
         private readonly IBackupRepository _repository;
         private readonly IBackupStorage _storage;
-        private readonly Func<global::ImapBackupTool.Common.Models.BackupOptions, string, IBackupMailClient> _clients;
+        private readonly Func<BackupOptions, string, IBackupMailClient> _clients;
         private readonly CommercialModePolicy _policy;
 
         public BackupPipelineFactory(IBackupRepository repository, IBackupStorage storage,
-            Func<global::ImapBackupTool.Common.Models.BackupOptions, string, IBackupMailClient> clients, CommercialModePolicy policy)
+            Func<BackupOptions, string, IBackupMailClient> clients, CommercialModePolicy policy)
         {
             _repository = repository ?? throw new ArgumentNullException(nameof(repository));
             _storage = storage ?? throw new ArgumentNullException(nameof(storage));
@@ -29,7 +30,7 @@ namespace ImapBackupTool.Core.Composition
             _policy = policy ?? throw new ArgumentNullException(nameof(policy));
         }
 
-        public IBackupPipeline Create(global::ImapBackupTool.Common.Models.BackupOptions options, string password, string jobId, FreeTierEmailLimiter limiter)
+        public IBackupPipeline Create(BackupOptions options, string password, string jobId, FreeTierEmailLimiter limiter)
         {
             return new BackupPipeline(_repository, _storage, () => _clients(options, password), options, jobId, _policy, limiter);
         }

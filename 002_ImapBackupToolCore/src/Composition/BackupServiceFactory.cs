@@ -4,6 +4,7 @@
  * and password, plus the process-wide certificate and timeout settings. The database object is
  * passed twice because it serves as both the account and the job repository.
  */
+using ImapBackupTool.Common.Helpers;
 using ImapBackupTool.Core.Backup;
 using ImapBackupTool.Core.Licensing;
 using ImapBackupTool.Core.Services;
@@ -20,8 +21,8 @@ namespace ImapBackupTool.Core.Composition
             var pipelines = new BackupPipelineFactory(database, storage, (options, password) =>
                 new ImapBackupMailClient(new ImapClientWrapper(
                     options.ImapHost, options.Port, options.UseSsl, options.Email, password,
-                    Common.Helpers.ImapClientSettings.AllowInvalidSslCertificates,
-                    Common.Helpers.ImapClientSettings.TimeoutSeconds)), policy);
+                    ImapClientSettings.AllowInvalidSslCertificates,
+                    ImapClientSettings.TimeoutSeconds)), policy);
             return new BackupService(database, database, pipelines, policy);
         }
     }

@@ -166,7 +166,6 @@ namespace ImapBackupTool.Core.Pipelines
                     if (index == 0 || index % 25 == 0 || index == uids.Count - 1)
                         Report(progress, "Backing up " + folder.DisplayName + "...", null, folderIndex, index + 1, uids.Count, folder.FullPath);
                     if (folderLimitReached) break;
-                    result = null;
                 }
                 state.Status = blocked || folderLimitReached ? "Incomplete" : "Completed";
                 RequireSaved(await _repository.UpdateSyncStateAsync(state).ConfigureAwait(false), "checkpoint");

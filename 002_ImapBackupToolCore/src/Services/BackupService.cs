@@ -80,8 +80,8 @@ namespace ImapBackupTool.Core.Services
                 if (pipeline.ErrorCount > 0)
                     job.ErrorSummary = "Backup incomplete. Run again to retry failed messages.";
                 job.CompletedAt = DateTime.UtcNow;
-                job.EmailsProcessed = pipeline?.EmailsProcessed ?? 0;
-                job.EmailsSkipped = pipeline?.EmailsSkipped ?? 0;
+                job.EmailsProcessed = pipeline.EmailsProcessed;
+                job.EmailsSkipped = pipeline.EmailsSkipped;
                 job.ErrorCount = pipeline.ErrorCount;
                 RequireSaved(await _jobs.UpdateJobAsync(job).ConfigureAwait(false), "job status");
                 // The account's last-backup time and total count are refreshed only after a fully
