@@ -5,7 +5,6 @@
  * passed twice because it serves as both the account and the job repository.
  */
 using ImapBackupTool.Common.Helpers;
-using ImapBackupTool.Core.Backup;
 using ImapBackupTool.Core.Licensing;
 using ImapBackupTool.Core.Services;
 using ImapBackupTool.IMAP;

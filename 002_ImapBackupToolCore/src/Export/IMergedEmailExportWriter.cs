@@ -1,7 +1,4 @@
-using ImapBackupTool.Common.Helpers;
-using ImapBackupTool.Common.Models;
 using MimeKit;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,6 +1,3 @@
-using ImapBackupTool.Common.Helpers;
-using ImapBackupTool.Common.Models;
-
 namespace ImapBackupTool.Core.Export
 {
     public interface IWatermarkService

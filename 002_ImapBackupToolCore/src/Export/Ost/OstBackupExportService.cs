@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using ImapBackupTool.Common.Models;
-using ImapBackupTool.Core.Export.Pst;
 
 namespace ImapBackupTool.Core.Export.Ost
 {

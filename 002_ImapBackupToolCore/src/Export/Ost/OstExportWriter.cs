@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using ImapBackupTool.Core.Export.Pst;
 using PSTFileFormat;

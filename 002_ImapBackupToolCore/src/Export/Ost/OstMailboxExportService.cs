@@ -1,10 +1,8 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
 using ImapBackupTool.Common.Helpers;
 using ImapBackupTool.Common.Models;
-using ImapBackupTool.Core.Export.Pst;
 
 namespace ImapBackupTool.Core.Export.Ost
 {

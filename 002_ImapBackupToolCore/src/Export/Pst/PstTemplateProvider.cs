@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using ImapBackupTool.Common.Helpers;
 
 namespace ImapBackupTool.Core.Export.Pst
 {
